@@ -1,0 +1,54 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using MelonLoader;
+using MelonLoader.Utils;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Loads the mod from its file as the example does, with a config file written for the test in a
+/// fresh game folder, opens the arena as a match and keeps what the mod logs.
+/// </summary>
+sealed class Harness : IDisposable
+{
+    public readonly MelonHost Host;
+    public readonly string Root = Path.Combine(Path.GetTempPath(), "chaos-" + Guid.NewGuid().ToString("N"));
+    readonly StringWriter _log = new StringWriter();
+    readonly TextWriter _console = Console.Out;
+
+    public Harness(params string[] config) : this("Arena", config) { }
+
+    public Harness(string scene, params string[] config)
+    {
+        StandIn.Reset();
+        Directory.CreateDirectory(Path.Combine(Root, "UserData"));
+        File.WriteAllLines(ConfigPath, new[] { "[GangBeastsChaos]" }.Concat(config));
+        MelonEnvironment.GameRootDirectory = Root;
+        Console.SetOut(_log);
+        Host = MelonHost.LoadFile(Path.Combine(AppContext.BaseDirectory, "ChaosMod.dll"));
+        Host.LoadScene(scene, Arena.Build);
+        Host.Frame();
+    }
+
+    public string ConfigPath { get { return Path.Combine(Root, "UserData", "GangBeastsChaos.cfg"); } }
+    public string Log { get { return _log.ToString(); } }
+
+    public void Press(params KeyCode[] keys) { foreach (KeyCode k in keys) Host.Press(k); }
+    public void Run(float seconds) { Host.Run(seconds); }
+    public void Click(float x, float y) { Host.Mouse(new Vector2(x, y)); }
+    public void Token(string token) { Assert.True(Arena.Apply(Host, token), token); }
+
+    /// <summary>The texts of the last repaint, without shadows.</summary>
+    public List<string> Texts { get { return Arena.Drawn().Select(l => l.Substring(l.IndexOf(')') + 2)).ToList(); } }
+    public bool Shows(string part) { return Texts.Any(t => t.Contains(part)); }
+
+    public void Dispose()
+    {
+        Console.SetOut(_console);
+        Directory.Delete(Root, true);
+    }
+}
