@@ -42,6 +42,37 @@ sealed class Harness : IDisposable
     public void Click(float x, float y) { Host.Mouse(new Vector2(x, y)); }
     public void Token(string token) { Assert.True(Arena.Apply(Host, token), token); }
 
+    public int Count(string logPart)
+    {
+        int n = 0;
+        for (int at = Log.IndexOf(logPart); at >= 0; at = Log.IndexOf(logPart, at + 1)) n++;
+        return n;
+    }
+
+    /// <summary>The last drawn label reading text, or text with a menu suffix, shadows left out.</summary>
+    public DrawnLabel? Label(string text)
+    {
+        foreach (DrawnLabel l in Enumerable.Reverse(StandIn.Labels))
+            if (l.Color.r + l.Color.g + l.Color.b > 0f && (l.Text == text || l.Text.StartsWith(text + "  ("))) return l;
+        return null;
+    }
+
+    /// <summary>Clicks just inside the label's top-left corner, as a user clicks on a word.</summary>
+    public void ClickLabel(string text)
+    {
+        DrawnLabel? l = Label(text);
+        Assert.True(l.HasValue, "nothing drawn reads " + text);
+        Click(l.Value.Rect.x + 4f, l.Value.Rect.y + 8f);
+    }
+
+    /// <summary>Toggles an effect from the manual menu: opens it if needed, clicks the tab, then the item.</summary>
+    public void Pick(string category, string effect)
+    {
+        if (Label("CHAOS MENU") == null) Host.Press(KeyCode.F5);
+        ClickLabel(category);
+        ClickLabel(effect);
+    }
+
     /// <summary>The texts of the last repaint, without shadows.</summary>
     public List<string> Texts { get { return Arena.Drawn().Select(l => l.Substring(l.IndexOf(')') + 2)).ToList(); } }
     public bool Shows(string part) { return Texts.Any(t => t.Contains(part)); }
