@@ -22,7 +22,9 @@ sealed class Harness : IDisposable
 
     public Harness(params string[] config) : this("Arena", config) { }
 
-    public Harness(string scene, params string[] config)
+    public static Harness InScene(string scene, params string[] config) { return new Harness(scene, config); }
+
+    Harness(string scene, string[] config)
     {
         StandIn.Reset();
         Directory.CreateDirectory(Path.Combine(Root, "UserData"));
