@@ -7,8 +7,6 @@ public class EffectTests
 {
     static Rigidbody[] Parts(int beast) { return Arena.Beasts[beast].GetComponentsInChildren<Rigidbody>(); }
 
-    static GameObject[] Named(string name) { return Object.FindObjectsOfType<GameObject>().Where(g => g.name == name).ToArray(); }
-
     [Fact]
     public void GravityWavesSwingGravityOverTimeAndStopRestoresIt()
     {
@@ -70,7 +68,7 @@ public class EffectTests
     {
         using (var h = new Harness())
         {
-            Collider ground = Named("Ground").Single().GetComponent<Collider>();
+            Collider ground = Harness.Named("Ground").Single().GetComponent<Collider>();
             var own = new PhysicMaterial { name = "Arena Floor" };
             ground.sharedMaterial = own;
             h.Pick("World", "Bouncy World");
@@ -101,23 +99,23 @@ public class EffectTests
         {
             h.Pick("Beasts", "On Fire");
             Assert.Contains("Fire: Beast 1 is burning (16 flames, 5 smoke, sound on).", h.Log);
-            Assert.Equal(16, Named("ChaosFlame").Length);
-            Assert.Equal(5, Named("ChaosSmoke").Length);
-            GameObject first = Named("ChaosFireLight").Single();
+            Assert.Equal(16, Harness.Named("ChaosFlame").Length);
+            Assert.Equal(5, Harness.Named("ChaosSmoke").Length);
+            GameObject first = Harness.Named("ChaosFireLight").Single();
             AudioSource crackle = first.GetComponent<AudioSource>();
             Assert.True(crackle.isPlaying);
             Assert.Equal(3f, crackle.clip.length, 2);
 
             for (int i = 0; i < 600 && !h.Log.Contains("Fire: Beast 2 is burning"); i++) h.Host.Frame();
-            GameObject spread = Named("ChaosFireLight").Single(g => g != first);
+            GameObject spread = Harness.Named("ChaosFireLight").Single(g => g != first);
             h.Run(8.2f);
             Assert.True(spread == null);
             Assert.True(first != null);
 
             h.ClickLabel("On Fire");
-            Assert.Empty(Named("ChaosFlame"));
-            Assert.Empty(Named("ChaosSmoke"));
-            Assert.Empty(Named("ChaosFireLight"));
+            Assert.Empty(Harness.Named("ChaosFlame"));
+            Assert.Empty(Harness.Named("ChaosSmoke"));
+            Assert.Empty(Harness.Named("ChaosFireLight"));
         }
     }
 
@@ -145,7 +143,7 @@ public class EffectTests
         using (var h = new Harness())
         {
             h.Pick("Props", "Ball Pit");
-            GameObject oldest = Named("ChaosProp").First();
+            GameObject oldest = Harness.Named("ChaosProp").First();
             // Each second click starts it again: seven starts of 25 balls.
             for (int i = 0; i < 12; i++) h.ClickLabel("Ball Pit");
             Assert.Equal(160, Arena.Count("ChaosProp"));
@@ -159,7 +157,7 @@ public class EffectTests
         using (var h = new Harness("PlayerOnlyEffects = false"))
         {
             h.Pick("Props", "Bot Swarm");
-            GameObject[] bots = Named("ChaosProp");
+            GameObject[] bots = Harness.Named("ChaosProp");
             Assert.Equal(8, bots.Length);
             float Gap(GameObject bot)
             {

@@ -24,6 +24,9 @@ sealed class Harness : IDisposable
 
     public static Harness InScene(string scene, params string[] config) { return new Harness(scene, config); }
 
+    /// <summary>The scene's live objects of that name, oldest first.</summary>
+    public static GameObject[] Named(string name) { return UnityEngine.Object.FindObjectsOfType<GameObject>().Where(g => g.name == name).ToArray(); }
+
     Harness(string scene, string[] config)
     {
         StandIn.Reset();

@@ -30,10 +30,10 @@ public class TargetingTests
             h.Run(0.1f);
             h.Pick("Props", "Anvil Drop");
             Assert.Contains("Local players reported by the game: 0, matched to beasts: 0, beasts in scene: 4", h.Log);
-            Vector3 first = Object.FindObjectsOfType<GameObject>().Single(g => g.name == "ChaosProp").transform.position;
+            Vector3 first = Harness.Named("ChaosProp").Single().transform.position;
             h.Run(5f);
             h.ClickLabel("Anvil Drop");
-            Vector3 second = Object.FindObjectsOfType<GameObject>().Last(g => g.name == "ChaosProp").transform.position;
+            Vector3 second = Harness.Named("ChaosProp").Last().transform.position;
             Assert.Equal(first.x, second.x, 1);
             Assert.Contains(Arena.Beasts, b => Mathf.Abs(b.position.x - first.x) < 0.05f);
         }
@@ -56,7 +56,7 @@ public class TargetingTests
         using (var h = new Harness("GrabbableProps = true"))
         {
             h.Pick("Props", "Ball Pit");
-            GameObject[] props = Object.FindObjectsOfType<GameObject>().Where(g => g.name == "ChaosProp").ToArray();
+            GameObject[] props = Harness.Named("ChaosProp");
             Assert.Equal(25, props.Length);
             foreach (GameObject p in props)
             {
@@ -75,7 +75,7 @@ public class TargetingTests
         using (var h = new Harness("GrabbableProps = false"))
         {
             h.Pick("Props", "Giant Beach Ball");
-            GameObject ball = Object.FindObjectsOfType<GameObject>().Single(g => g.name == "ChaosProp");
+            GameObject ball = Harness.Named("ChaosProp").Single();
             Assert.Null(ball.GetComponent<Grabbable>());
             float fastest = 0f;
             for (int i = 0; i < 180; i++)
