@@ -1223,8 +1223,8 @@ namespace GangBeastsChaos
                     LoggerInstance.Msg("Old Input API is off in this game; reading hotkeys from the GUI event stream instead.");
                 }
             }
-            // A press counts if either the old Input API or the GUI event stream saw it; the
-            // queued entry is consumed here.
+            // A press counts if the old Input API or, once it is off, the GUI event stream saw it;
+            // the queued entry is consumed here.
             if (_pending.Remove(k)) down = true;
             return down;
         }
@@ -1234,8 +1234,8 @@ namespace GangBeastsChaos
             if (ev.type == EventType.KeyDown)
             {
                 // _held filters key repeat: a key is queued only on its first press until its
-                // KeyUp arrives.
-                if (ev.keyCode != KeyCode.None && _held.Add(ev.keyCode)) _pending.Add(ev.keyCode);
+                // KeyUp arrives, and only while the old Input API is off and cannot report it too.
+                if (!_legacyOk && ev.keyCode != KeyCode.None && _held.Add(ev.keyCode)) _pending.Add(ev.keyCode);
             }
             else if (ev.type == EventType.KeyUp)
             {

@@ -1744,8 +1744,8 @@ namespace GangBeastsChaos
         bool Pressed(KeyCode k)
         {
             // Reads the legacy Input API until it throws once, then relies on keys queued by OnGUI
-            // alone. Either source reports a press, and removing the queued key makes each GUI
-            // press count once.
+            // alone, which OnGUI queues only then. Removing the queued key makes each GUI press
+            // count once.
             bool down = false;
             if (_legacyOk)
             {
@@ -1761,13 +1761,14 @@ namespace GangBeastsChaos
         }
 
         /// <summary>
-        /// _held keeps OS key repeats from queueing a key again until its KeyUp arrives.
+        /// _held keeps OS key repeats from queueing a key again until its KeyUp arrives. Nothing is
+        /// queued while the legacy Input API reports the same press itself.
         /// </summary>
         void CaptureKeys(Event ev)
         {
             if (ev.type == EventType.KeyDown)
             {
-                if (ev.keyCode != KeyCode.None && _held.Add(ev.keyCode)) _pending.Add(ev.keyCode);
+                if (!_legacyOk && ev.keyCode != KeyCode.None && _held.Add(ev.keyCode)) _pending.Add(ev.keyCode);
             }
             else if (ev.type == EventType.KeyUp) _held.Remove(ev.keyCode);
         }

@@ -48,6 +48,22 @@ public class HudMenuTests
     }
 
     [Fact]
+    public void WithTheLegacyInputApiWorkingAHotkeyActsOncePerPress()
+    {
+        Input.LegacyEnabled = true;
+        try
+        {
+            using (var h = new Harness())
+            {
+                h.Press(KeyCode.F6, KeyCode.F5);
+                Assert.Equal(0, h.Count("Chaos mod OFF"));
+                Assert.NotNull(h.Label("CHAOS MENU"));
+            }
+        }
+        finally { Input.LegacyEnabled = false; }
+    }
+
+    [Fact]
     public void MenuKeysChangeTabsAndToggleTheSelectedEffect()
     {
         using (var h = new Harness())

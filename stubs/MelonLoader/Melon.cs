@@ -96,6 +96,8 @@ namespace MelonLoader
         public void Frame(params Event[] events)
         {
             StandIn.BeginFrame(FrameTime);
+            Input.DownThisFrame.Clear();
+            foreach (Event e in events) if (e.type == EventType.KeyDown) Input.DownThisFrame.Add(e.keyCode);
             while (StandIn.NextFixedStep())
             {
                 Call(Mod.OnFixedUpdate);

@@ -76,10 +76,18 @@ namespace UnityEngine
     }
 
     /// <summary>The legacy input API, switched off as in a game that uses the newer input system.</summary>
+    /// <summary>
+    /// Off as in the game; a host that sets LegacyEnabled gets GetKeyDown answered from the keys
+    /// that go down in the frame, as a working legacy Input API answers.
+    /// </summary>
     public static class Input
     {
+        public static bool LegacyEnabled;
+        public static readonly HashSet<KeyCode> DownThisFrame = new HashSet<KeyCode>();
+
         public static bool GetKeyDown(KeyCode key)
         {
+            if (LegacyEnabled) return DownThisFrame.Contains(key);
             throw new InvalidOperationException("The legacy Input class is switched off in this player's settings.");
         }
     }
