@@ -75,10 +75,10 @@ namespace UnityEngine
         public static CursorLockMode lockState { get; set; }
     }
 
-    /// <summary>The legacy input API, switched off as in a game that uses the newer input system.</summary>
     /// <summary>
-    /// Off as in the game; a host that sets LegacyEnabled gets GetKeyDown answered from the keys
-    /// that go down in the frame, as a working legacy Input API answers.
+    /// The legacy input API, switched off as in a game that uses the newer input system. A host that
+    /// sets LegacyEnabled gets GetKeyDown answered from the keys that go down in the frame, as a
+    /// working legacy Input API answers.
     /// </summary>
     public static class Input
     {
