@@ -2021,7 +2021,7 @@ namespace GangBeastsChaos
             if (o != null) o.hideFlags = HideFlags.DontUnloadUnusedAsset;
         }
 
-        // ---------------------------------------------------------------- effect ideas
+        // ---------------------------------------------------------------- effects
         void Add(string cat, string name, Need needs, Action start, Action tick = null,
                  Action stop = null, string group = null, float durMul = 1f, Action late = null)
         {
