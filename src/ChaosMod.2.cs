@@ -402,50 +402,50 @@ namespace GangBeastsChaos
             {
                 MelonPreferences_Category cat = MelonPreferences.CreateCategory("GangBeastsChaos");
                 cat.SetFilePath("UserData/GangBeastsChaos.cfg");
-                MelonPreferences_Entry<float> e1 = cat.CreateEntry("EffectInterval", _interval);
-                MelonPreferences_Entry<float> e2 = cat.CreateEntry("EffectDuration", _duration);
-                MelonPreferences_Entry<float> e3 = cat.CreateEntry("FirstEffectDelaySeconds", _firstDelay);
-                MelonPreferences_Entry<int> e4 = cat.CreateEntry("MaxActiveEffects", _maxActive);
-                MelonPreferences_Entry<bool> e5 = cat.CreateEntry("StartWithChaosOn", false);
-                MelonPreferences_Entry<bool> hudEnt = cat.CreateEntry("ShowHud", _showHud);
+                MelonPreferences_Entry<float> interval = cat.CreateEntry("EffectInterval", _interval);
+                MelonPreferences_Entry<float> duration = cat.CreateEntry("EffectDuration", _duration);
+                MelonPreferences_Entry<float> firstDelay = cat.CreateEntry("FirstEffectDelaySeconds", _firstDelay);
+                MelonPreferences_Entry<int> maxActive = cat.CreateEntry("MaxActiveEffects", _maxActive);
+                MelonPreferences_Entry<bool> startOn = cat.CreateEntry("StartWithChaosOn", false);
+                MelonPreferences_Entry<bool> showHud = cat.CreateEntry("ShowHud", _showHud);
 
-                MelonPreferences_Entry<bool> pausEnt = cat.CreateEntry("PauseInMenus", true);
-                MelonPreferences_Entry<string> wordsEnt = cat.CreateEntry("MenuSceneWords", string.Join(",", _menuWords));
-                MelonPreferences_Entry<string> cornEnt = cat.CreateEntry("HudCorner", "BottomRight");
-                MelonPreferences_Entry<float> scaleEnt = cat.CreateEntry("HudScale", 1f);
-                MelonPreferences_Entry<string> ktog = cat.CreateEntry("KeyToggle", "F6");
-                MelonPreferences_Entry<string> know = cat.CreateEntry("KeyChaosNow", "F3");
-                MelonPreferences_Entry<string> kclr = cat.CreateEntry("KeyClearAll", "F9");
-                MelonPreferences_Entry<string> khud = cat.CreateEntry("KeyHud", "F4");
-                MelonPreferences_Entry<string> kmen = cat.CreateEntry("KeyMenu", "F5");
-                MelonPreferences_Entry<bool> e6 = cat.CreateEntry("PlayerOnlyEffects", _playerOnly);
-                MelonPreferences_Entry<bool> e7 = cat.CreateEntry("GrabbableProps", _grabProps);
-                MelonPreferences_Entry<string> e8 = cat.CreateEntry("DisabledEffects", "");
+                MelonPreferences_Entry<bool> pauseMenus = cat.CreateEntry("PauseInMenus", true);
+                MelonPreferences_Entry<string> menuWords = cat.CreateEntry("MenuSceneWords", string.Join(",", _menuWords));
+                MelonPreferences_Entry<string> hudCorner = cat.CreateEntry("HudCorner", "BottomRight");
+                MelonPreferences_Entry<float> hudScale = cat.CreateEntry("HudScale", 1f);
+                MelonPreferences_Entry<string> keyToggle = cat.CreateEntry("KeyToggle", "F6");
+                MelonPreferences_Entry<string> keyNow = cat.CreateEntry("KeyChaosNow", "F3");
+                MelonPreferences_Entry<string> keyClear = cat.CreateEntry("KeyClearAll", "F9");
+                MelonPreferences_Entry<string> keyHud = cat.CreateEntry("KeyHud", "F4");
+                MelonPreferences_Entry<string> keyMenu = cat.CreateEntry("KeyMenu", "F5");
+                MelonPreferences_Entry<bool> playerOnly = cat.CreateEntry("PlayerOnlyEffects", _playerOnly);
+                MelonPreferences_Entry<bool> grabProps = cat.CreateEntry("GrabbableProps", _grabProps);
+                MelonPreferences_Entry<string> disabled = cat.CreateEntry("DisabledEffects", "");
                 // Values are clamped: interval and duration to 3..600 s, first delay to 0..120 s,
                 // active effects to 1..12.
-                _interval = Mathf.Clamp(e1.Value, 3f, 600f);
-                _duration = Mathf.Clamp(e2.Value, 3f, 600f);
-                _firstDelay = Mathf.Clamp(e3.Value, 0f, 120f);
-                _maxActive = Mathf.Clamp(e4.Value, 1, 12);
-                _startOn = e5.Value;
-                _playerOnly = e6.Value;
-                _grabProps = e7.Value;
-                _showHud = hudEnt.Value;
-                _pauseInMenus = pausEnt.Value;
-                _hudScale = Mathf.Clamp(scaleEnt.Value, 0.5f, 2.5f);
-                _hudCorner = string.IsNullOrEmpty(cornEnt.Value) ? "BottomRight" : cornEnt.Value.Trim();
-                _kToggle = ParseKey(ktog.Value, KeyCode.F6);
-                _kNow = ParseKey(know.Value, KeyCode.F3);
-                _kClear = ParseKey(kclr.Value, KeyCode.F9);
-                _kHud = ParseKey(khud.Value, KeyCode.F4);
-                _kMenu = ParseKey(kmen.Value, KeyCode.F5);
-                if (!string.IsNullOrEmpty(wordsEnt.Value))
+                _interval = Mathf.Clamp(interval.Value, 3f, 600f);
+                _duration = Mathf.Clamp(duration.Value, 3f, 600f);
+                _firstDelay = Mathf.Clamp(firstDelay.Value, 0f, 120f);
+                _maxActive = Mathf.Clamp(maxActive.Value, 1, 12);
+                _startOn = startOn.Value;
+                _playerOnly = playerOnly.Value;
+                _grabProps = grabProps.Value;
+                _showHud = showHud.Value;
+                _pauseInMenus = pauseMenus.Value;
+                _hudScale = Mathf.Clamp(hudScale.Value, 0.5f, 2.5f);
+                _hudCorner = string.IsNullOrEmpty(hudCorner.Value) ? "BottomRight" : hudCorner.Value.Trim();
+                _kToggle = ParseKey(keyToggle.Value, KeyCode.F6);
+                _kNow = ParseKey(keyNow.Value, KeyCode.F3);
+                _kClear = ParseKey(keyClear.Value, KeyCode.F9);
+                _kHud = ParseKey(keyHud.Value, KeyCode.F4);
+                _kMenu = ParseKey(keyMenu.Value, KeyCode.F5);
+                if (!string.IsNullOrEmpty(menuWords.Value))
                 {
-                    string[] w = wordsEnt.Value.Split(',');
+                    string[] w = menuWords.Value.Split(',');
                     for (int i = 0; i < w.Length; i++) w[i] = w[i].Trim().ToLowerInvariant();
                     _menuWords = w;
                 }
-                string dis = e8.Value;
+                string dis = disabled.Value;
                 if (!string.IsNullOrEmpty(dis))
                 {
                     foreach (string n in dis.Split(','))
