@@ -1315,11 +1315,11 @@ namespace GangBeastsChaos
             float h = Screen.height;
             float now = Time.unscaledTime;
 
-            float sa = now - _statusAt;
-            if (sa >= 0f && sa <= _statusLen)
+            float sinceStatus = now - _statusAt;
+            if (sinceStatus >= 0f && sinceStatus <= _statusLen)
             {
                 // The status text fades out over its last 0.6 s.
-                float a = Mathf.Clamp01((_statusLen - sa) / 0.6f);
+                float a = Mathf.Clamp01((_statusLen - sinceStatus) / 0.6f);
                 // Width is guessed from character count at about 0.55 of the font size; 20 letters
                 // at scale 1 gives 392 px.
                 float width = Mathf.Min(w - 20f, _status.Length * 32f * _hudScale * 0.55f + 40f);
@@ -1328,11 +1328,11 @@ namespace GangBeastsChaos
 
             if (!Live) return;
 
-            float dt = now - _toastAt;
-            if (dt >= 0f && dt <= 3f)
+            float sinceToast = now - _toastAt;
+            if (sinceToast >= 0f && sinceToast <= 3f)
             {
                 // Toasts show for 3 s and fade over the last 0.8.
-                float a = Mathf.Clamp01((3f - dt) / 0.8f);
+                float a = Mathf.Clamp01((3f - sinceToast) / 0.8f);
                 float width = Mathf.Min(w - 20f, _toast.Length * 32f * _hudScale * 0.55f + 40f);
                 DrawText((w - width) * 0.5f, h * 0.22f + 52f * _hudScale, width + 40f, 46f * _hudScale, _toast, _big, new Color(_toastColor.r, _toastColor.g, _toastColor.b, a));
             }
@@ -2506,10 +2506,10 @@ namespace GangBeastsChaos
                     if (d < best) { best = d; pick = t; }
                 }
                 if (pick < 0) continue;
-                Vector3 d2 = _botPos[pick] - bot.position;
-                d2.y = 0f;
-                if (d2.sqrMagnitude < 0.01f) continue;
-                Vector3 dir = d2.normalized;
+                Vector3 to = _botPos[pick] - bot.position;
+                to.y = 0f;
+                if (to.sqrMagnitude < 0.01f) continue;
+                Vector3 dir = to.normalized;
                 bot.AddForce(dir * 45f, ForceMode.Acceleration);
                 // Within 5 m (25 squared) a bot hops toward its target about every 45 frames,
                 // staggered by index.
