@@ -2604,7 +2604,7 @@ namespace GangBeastsChaos
             {
                 Solid s = _solids[i];
                 Vector3 sp = _solidPos[i];
-                float reach2 = s.Reach * s.Reach;
+                float reachSq = s.Reach * s.Reach;
                 for (int j = 0; j < _beastBodies.Count; j++)
                 {
                     Rigidbody rb = _beastBodies[j];
@@ -2612,7 +2612,7 @@ namespace GangBeastsChaos
                     Vector3 bp = _bodyPos[j];
                     // Cheap distance test first; the costlier ClosestPoint call only runs for
                     // bodies within the prop's reach.
-                    if ((bp - sp).sqrMagnitude > reach2) continue;
+                    if ((bp - sp).sqrMagnitude > reachSq) continue;
                     Vector3 closest = s.Col.ClosestPoint(bp);
                     // A squared distance of 0.2 means the body centre is within about 0.45 m of
                     // the collider surface.
